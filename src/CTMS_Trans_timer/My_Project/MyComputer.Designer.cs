@@ -1,0 +1,19 @@
+using System.ComponentModel;
+using System.Diagnostics;
+
+using Microsoft.VisualBasic.CompilerServices;
+
+
+namespace CTMS_Trans_timer.My
+{
+	[global::System.CodeDom.Compiler.GeneratedCode("MyTemplate", "8.0.0.0")]
+	[global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
+	internal class MyComputer : global::Microsoft.VisualBasic.Devices.Computer
+	{
+		[global::System.Diagnostics.DebuggerHidden()]
+		[global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
+		public MyComputer()
+		{
+		}
+	}
+}

@@ -1,0 +1,28 @@
+using System.Configuration;
+using System.ComponentModel;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+
+
+namespace CTMS_Trans_timer.My
+{
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "9.0.0.0")]
+	[global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+	internal sealed class MySettings : global::System.Configuration.ApplicationSettingsBase
+	{
+		private static MySettings defaultInstance = ((MySettings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new MySettings())));
+
+		[global::System.Diagnostics.DebuggerNonUserCode()]
+		public MySettings()
+		{
+		}
+
+		public static MySettings Default
+		{
+			get
+			{
+				return defaultInstance;
+			}
+		}
+	}
+}
