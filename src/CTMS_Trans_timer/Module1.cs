@@ -96,7 +96,7 @@ namespace CTMS_Trans_timer
 
 		public static JArray GetAppVin(string transID, string cgid)
 		{
-			System.Uri u = new System.Uri("https://www.tms-service.example/tms/server/client/api4.php?fun=getTransAndVin&group_id=" + cgid + "&tms_trans_id=" + transID);
+			System.Uri u = new System.Uri(My.MySettings.Default.ServiceUrl + "api4.php?fun=getTransAndVin&group_id=" + cgid + "&tms_trans_id=" + transID);
 			System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.CreateDefault(u);
 			httpWebRequest.Method = "GET";
 			System.Net.HttpWebResponse webRep = (System.Net.HttpWebResponse)httpWebRequest.GetResponse();
@@ -123,7 +123,7 @@ namespace CTMS_Trans_timer
 				return null;
 			}
 
-			System.Uri u = new System.Uri("https://www.tms-service.example/tms/server/client/api4.php?fun=getWaixie&group_id=" + wNum);
+			System.Uri u = new System.Uri(My.MySettings.Default.ServiceUrl + "api4.php?fun=getWaixie&group_id=" + wNum);
 			System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.CreateDefault(u);
 			httpWebRequest.Method = "GET";
 			System.Net.HttpWebResponse webRep = (System.Net.HttpWebResponse)httpWebRequest.GetResponse();
@@ -218,7 +218,7 @@ namespace CTMS_Trans_timer
 			settings.StringEscapeHandling = StringEscapeHandling.EscapeNonAscii;
 			string strPost = JsonConvert.SerializeObject(ds, settings);
 
-			string url = "https://www.tms-service.example/tms/server/client/api4.php?fun=synTransAndVinWaixie";
+			string url = My.MySettings.Default.ServiceUrl + "api4.php?fun=synTransAndVinWaixie";
 			System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
 
 			string sendData = strPost;
@@ -272,7 +272,7 @@ namespace CTMS_Trans_timer
 
 			if (needCheckDriver)
 			{
-				System.Uri checkUri = new System.Uri("https://www.tms-service.example/tms/server/client/api.php?fun=checkDriver&group_id=" + cgid + "&driver_id=" + tranRow["APP_USER_ID"].ToString());
+				System.Uri checkUri = new System.Uri(My.MySettings.Default.ServiceUrl + "api.php?fun=checkDriver&group_id=" + cgid + "&driver_id=" + tranRow["APP_USER_ID"].ToString());
 				System.Net.HttpWebRequest checkRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.CreateDefault(checkUri);
 				checkRequest.Method = "GET";
 				System.Net.HttpWebResponse checkResponse = (System.Net.HttpWebResponse)checkRequest.GetResponse();
@@ -328,7 +328,7 @@ namespace CTMS_Trans_timer
 			settings.StringEscapeHandling = StringEscapeHandling.EscapeNonAscii;
 			string strPost1 = JsonConvert.SerializeObject(ds1, settings);
 
-			string url = "https://www.tms-service.example/tms/server/client/api.php?fun=synTransAndVin";
+			string url = My.MySettings.Default.ServiceUrl + "api.php?fun=synTransAndVin";
 			System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
 
 			var data = Encoding.UTF8.GetBytes(strPost1);

@@ -24,5 +24,16 @@ namespace CTMS_Trans_timer.My
 				return defaultInstance;
 			}
 		}
+
+		[global::System.Configuration.ApplicationScopedSettingAttribute()]
+		[global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+		[global::System.Configuration.DefaultSettingValueAttribute("https://www.tms-service.example/tms/server/client/")]
+		public string ServiceUrl
+		{
+			get
+			{
+				return ((string)(this["ServiceUrl"]));
+			}
+		}
 	}
 }
