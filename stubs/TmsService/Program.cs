@@ -59,8 +59,9 @@ namespace TmsService
 						string delBy = call.EndsWith("Waixie") ? "ID" : "TMS_CAR_ID";
 						foreach (JObject car in ds["IFM_PRE_LIST"] ?? new JArray())
 						{
-							JToken known = vins.FirstOrDefault(v => (string)v[(string)car["B_DEL"] == "1" ? delBy : "TMS_CAR_ID"] == (string)car["CAR_ID"]);
-							if ((string)car["B_DEL"] == "1")
+							bool del = (string)car["B_DEL"] == "1";
+							JToken known = vins.FirstOrDefault(v => (string)v[del ? delBy : "TMS_CAR_ID"] == (string)car["CAR_ID"]);
+							if (del)
 							{
 								known?.Remove();
 							}
