@@ -206,7 +206,7 @@ namespace CTMS_Trans_timer
 					if (ds.Tables["IFM_PRE_LIST"].Select("CAR_ID='" + jvin["TMS_CAR_ID"].ToString().Replace("'", "''") + "'").Length == 0)
 					{
 						System.Data.DataRow drvin = ds.Tables["IFM_PRE_LIST"].NewRow();
-						drvin["CAR_ID"] = jvin["ID"].ToString();
+						drvin["CAR_ID"] = jvin["TMS_CAR_ID"].ToString();
 						drvin["B_DEL"] = "1";
 						ds.Tables["IFM_PRE_LIST"].Rows.Add(drvin);
 						ds.Tables["IFM_PRE_LIST"].AcceptChanges();

@@ -55,12 +55,10 @@ namespace TmsService
 						}
 						held[key]["trans"] = trans;
 						JArray vins = (JArray)held[key]["vin"];
-						// a deleted vehicle is named by the platform's ID on the outsourcer's path, by its TMS CAR_ID on the driver's
-						string delBy = call.EndsWith("Waixie") ? "ID" : "TMS_CAR_ID";
 						foreach (JObject car in ds["IFM_PRE_LIST"] ?? new JArray())
 						{
 							bool del = (string)car["B_DEL"] == "1";
-							JToken known = vins.FirstOrDefault(v => (string)v[del ? delBy : "TMS_CAR_ID"] == (string)car["CAR_ID"]);
+							JToken known = vins.FirstOrDefault(v => (string)v["TMS_CAR_ID"] == (string)car["CAR_ID"]);
 							if (del)
 							{
 								known?.Remove();
