@@ -88,7 +88,7 @@ namespace CTMS_Trans_timer
 				}
 				catch (Exception ex)
 				{
-					writeLog("TRANS_ID：" + dr["TRANS_ID"].ToString() + " 失败");
+					writeLog("TRANS_ID：" + dr["TRANS_ID"].ToString() + " 失败：" + ex.Message);
 				}
 			}
 			writeLog("共计：" + Conversions.ToString(transSet.Tables["IFM_JOB_TRANS"].Rows.Count));
@@ -103,6 +103,7 @@ namespace CTMS_Trans_timer
 			System.IO.Stream reqStream = webRep.GetResponseStream();
 			var sr = new System.IO.StreamReader(reqStream);
 			string respText = sr.ReadToEnd();
+			webRep.Close();
 
 			JObject jo = (JObject)JsonConvert.DeserializeObject(respText);
 			JValue statusJS = (JValue)jo.GetValue("status");
@@ -130,6 +131,7 @@ namespace CTMS_Trans_timer
 			System.IO.Stream reqStream = webRep.GetResponseStream();
 			var sr = new System.IO.StreamReader(reqStream);
 			string respText = sr.ReadToEnd();
+			webRep.Close();
 
 			JObject jo = (JObject)JsonConvert.DeserializeObject(respText);
 			JArray waixieList = (JArray)jo.GetValue("waixieList");
@@ -232,10 +234,11 @@ namespace CTMS_Trans_timer
 			//开始上传
 			var reqStream = request.GetRequestStream();
 			reqStream.Write(data, 0, data.Length);
+			reqStream.Close();
 
 			System.Net.HttpWebResponse webRep = (System.Net.HttpWebResponse)request.GetResponse();
 			string result = new System.IO.StreamReader(webRep.GetResponseStream()).ReadToEnd();
-			reqStream.Close();
+			webRep.Close();
 			return result.Replace("[", "").Replace("]", "");
 		}
 
@@ -279,6 +282,7 @@ namespace CTMS_Trans_timer
 				System.IO.Stream checkStream = checkResponse.GetResponseStream();
 				var checkReader = new System.IO.StreamReader(checkStream);
 				string checkText = checkReader.ReadToEnd();
+				checkResponse.Close();
 
 				JObject driverInfo = (JObject)JsonConvert.DeserializeObject(checkText);
 				if (Operators.CompareString(driverInfo.GetValue("driver").ToString(), "", false) == 0)
@@ -341,10 +345,11 @@ namespace CTMS_Trans_timer
 			//开始上传
 			var reqStream = request.GetRequestStream();
 			reqStream.Write(data, 0, data.Length);
+			reqStream.Close();
 
 			System.Net.HttpWebResponse webRep = (System.Net.HttpWebResponse)request.GetResponse();
 			string result = new System.IO.StreamReader(webRep.GetResponseStream()).ReadToEnd();
-			reqStream.Close();
+			webRep.Close();
 			return result.Replace("[", "").Replace("]", "");
 		}
 
