@@ -24,8 +24,8 @@ namespace CTMS_Trans_timer
 
 		public static void SynTrans()
 		{
-			string wNum = CTMS.Common.CommonHelper.GetGmConfig(GmConfig.GmGroupId);
-			if (Operators.CompareString(wNum, "", false) == 0)
+			string cgid = CTMS.Common.CommonHelper.GetGmConfig(GmConfig.GmGroupId);
+			if (Operators.CompareString(cgid, "", false) == 0)
 			{
 				throw new Exception("系统还没有和微信小程序对接");
 			}
@@ -118,13 +118,13 @@ namespace CTMS_Trans_timer
 
 		public static System.Data.DataTable getWaixieList()
 		{
-			string wNum = CTMS.Common.CommonHelper.GetGmConfig(GmConfig.GmGroupId);
-			if (Operators.CompareString(wNum, "", false) == 0)
+			string cgid = CTMS.Common.CommonHelper.GetGmConfig(GmConfig.GmGroupId);
+			if (Operators.CompareString(cgid, "", false) == 0)
 			{
 				return null;
 			}
 
-			System.Uri u = new System.Uri(My.MySettings.Default.ServiceUrl + "api4.php?fun=getWaixie&group_id=" + wNum);
+			System.Uri u = new System.Uri(My.MySettings.Default.ServiceUrl + "api4.php?fun=getWaixie&group_id=" + cgid);
 			System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.CreateDefault(u);
 			httpWebRequest.Method = "GET";
 			System.Net.HttpWebResponse webRep = (System.Net.HttpWebResponse)httpWebRequest.GetResponse();
