@@ -61,9 +61,9 @@ namespace CTMS_Trans_timer
 						string strSend = SendWeiXinOne(dr["TRANS_ID"].ToString());
 						if (Operators.CompareString(strSend, "", false) != 0 || Operators.CompareString(dr["APP_USER_ID"].ToString(), "", false) == 0)
 						{
-							bool flag = Operators.CompareString(strSend, dr["TRANS_ID"].ToString(), false) == 0;
+							bool sent = Operators.CompareString(strSend, dr["TRANS_ID"].ToString(), false) == 0;
 							bool noDriverBinding = !(Operators.CompareString(strSend.ToString(), "", false) != 0 || Operators.CompareString(dr["APP_USER_ID"].ToString(), "", false) != 0 || Operators.CompareString(dr["GROUP_NAME"].ToString(), driverGroupName, false) == 0);
-							if (flag || noDriverBinding)
+							if (sent || noDriverBinding)
 							{
 								if (Operators.CompareString(dr["STATUS"].ToString(), "未发送", false) == 0)
 								{
@@ -100,8 +100,8 @@ namespace CTMS_Trans_timer
 			System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.CreateDefault(u);
 			httpWebRequest.Method = "GET";
 			System.Net.HttpWebResponse webRep = (System.Net.HttpWebResponse)httpWebRequest.GetResponse();
-			System.IO.Stream reqStream = webRep.GetResponseStream();
-			var sr = new System.IO.StreamReader(reqStream);
+			System.IO.Stream respStream = webRep.GetResponseStream();
+			var sr = new System.IO.StreamReader(respStream);
 			string respText = sr.ReadToEnd();
 			webRep.Close();
 
@@ -128,8 +128,8 @@ namespace CTMS_Trans_timer
 			System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.CreateDefault(u);
 			httpWebRequest.Method = "GET";
 			System.Net.HttpWebResponse webRep = (System.Net.HttpWebResponse)httpWebRequest.GetResponse();
-			System.IO.Stream reqStream = webRep.GetResponseStream();
-			var sr = new System.IO.StreamReader(reqStream);
+			System.IO.Stream respStream = webRep.GetResponseStream();
+			var sr = new System.IO.StreamReader(respStream);
 			string respText = sr.ReadToEnd();
 			webRep.Close();
 
@@ -291,18 +291,18 @@ namespace CTMS_Trans_timer
 				}
 			}
 
-			string strPost = TMS.GUI.LogixConnector.UIProxy.GetSingleValBySQL("SELECT INTER_SQL FROM GRID_APP WHERE INTER_TYPE='APP_TRANS'");
-			strPost = strPost.Replace("{transID}", transID).Replace("{cgid}", cgid);
-			var ds1 = TMS.GUI.LogixConnector.UIProxy.ExecuteQuery("CommonBiz", "GetDataBySql", new object[] { strPost });
+			string sql = TMS.GUI.LogixConnector.UIProxy.GetSingleValBySQL("SELECT INTER_SQL FROM GRID_APP WHERE INTER_TYPE='APP_TRANS'");
+			sql = sql.Replace("{transID}", transID).Replace("{cgid}", cgid);
+			var ds1 = TMS.GUI.LogixConnector.UIProxy.ExecuteQuery("CommonBiz", "GetDataBySql", new object[] { sql });
 			if (ds1 == null)
 			{
 				return "小程序数据发送没有配置";
 			}
 			ds1.Tables[0].TableName = "IFM_JOB_TRANS";
 
-			strPost = TMS.GUI.LogixConnector.UIProxy.GetSingleValBySQL("SELECT INTER_SQL FROM GRID_APP WHERE INTER_TYPE='APP_VIN'");
-			strPost = strPost.Replace("{transID}", transID);
-			var dt = TMS.GUI.LogixConnector.UIProxy.ExecuteQuery("CommonBiz", "GetDataBySql", new object[] { strPost }).Tables[0];
+			sql = TMS.GUI.LogixConnector.UIProxy.GetSingleValBySQL("SELECT INTER_SQL FROM GRID_APP WHERE INTER_TYPE='APP_VIN'");
+			sql = sql.Replace("{transID}", transID);
+			var dt = TMS.GUI.LogixConnector.UIProxy.ExecuteQuery("CommonBiz", "GetDataBySql", new object[] { sql }).Tables[0];
 			dt.TableName = "IFM_PRE_LIST";
 			if (!dt.Columns.Contains("B_DEL"))
 			{
@@ -330,12 +330,12 @@ namespace CTMS_Trans_timer
 
 			JsonSerializerSettings settings = new JsonSerializerSettings();
 			settings.StringEscapeHandling = StringEscapeHandling.EscapeNonAscii;
-			string strPost1 = JsonConvert.SerializeObject(ds1, settings);
+			string strPost = JsonConvert.SerializeObject(ds1, settings);
 
 			string url = My.MySettings.Default.ServiceUrl + "api.php?fun=synTransAndVin";
 			System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
 
-			var data = Encoding.UTF8.GetBytes(strPost1);
+			var data = Encoding.UTF8.GetBytes(strPost);
 
 			//请求方式设置为POST
 			request.Method = "POST";
