@@ -62,7 +62,7 @@ namespace CTMS_Trans_timer
 						if (Operators.CompareString(strSend, "", false) != 0 || Operators.CompareString(dr["APP_USER_ID"].ToString(), "", false) == 0)
 						{
 							bool sent = Operators.CompareString(strSend, dr["TRANS_ID"].ToString(), false) == 0;
-							bool noDriverBinding = !(Operators.CompareString(strSend.ToString(), "", false) != 0 || Operators.CompareString(dr["APP_USER_ID"].ToString(), "", false) != 0 || Operators.CompareString(dr["GROUP_NAME"].ToString(), driverGroupName, false) == 0);
+							bool noDriverBinding = !(Operators.CompareString(strSend, "", false) != 0 || Operators.CompareString(dr["APP_USER_ID"].ToString(), "", false) != 0 || Operators.CompareString(dr["GROUP_NAME"].ToString(), driverGroupName, false) == 0);
 							if (sent || noDriverBinding)
 							{
 								if (Operators.CompareString(dr["STATUS"].ToString(), "未发送", false) == 0)
@@ -109,8 +109,7 @@ namespace CTMS_Trans_timer
 			JValue statusJS = (JValue)jo.GetValue("status");
 			if (Operators.CompareString(statusJS.ToString(), "ok", false) == 0)
 			{
-				JArray vins = (JArray)jo.GetValue("vin");
-				return vins;
+				return (JArray)jo.GetValue("vin");
 			}
 
 			return null;
@@ -223,8 +222,7 @@ namespace CTMS_Trans_timer
 			string url = My.MySettings.Default.ServiceUrl + "api4.php?fun=synTransAndVinWaixie";
 			System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
 
-			string sendData = strPost;
-			var data = Encoding.UTF8.GetBytes(sendData);
+			var data = Encoding.UTF8.GetBytes(strPost);
 
 			//请求方式设置为POST
 			request.Method = "POST";

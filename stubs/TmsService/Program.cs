@@ -36,9 +36,9 @@ namespace TmsService
 						answer = new JObject(new JProperty("waixieList", group?["waixieList"] ?? new JArray())).ToString(Formatting.None);
 						break;
 					case "api4.php?getTransAndVin":
-						JObject held1;
-						answer = held.TryGetValue(q["group_id"] + "/" + q["tms_trans_id"], out held1)
-							? new JObject(new JProperty("status", "ok"), new JProperty("trans", held1["trans"]), new JProperty("vin", held1["vin"])).ToString(Formatting.None)
+						JObject found;
+						answer = held.TryGetValue(q["group_id"] + "/" + q["tms_trans_id"], out found)
+							? new JObject(new JProperty("status", "ok"), new JProperty("trans", found["trans"]), new JProperty("vin", found["vin"])).ToString(Formatting.None)
 							: "{\"status\":\"no transport\"}";
 						break;
 					case "api.php?checkDriver":
